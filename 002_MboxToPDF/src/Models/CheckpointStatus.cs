@@ -1,0 +1,7 @@
+namespace MboxToPDF.Models
+{
+    /// <summary>
+    /// Lifecycle of a resumable conversion run.
+    /// </summary>
+    public enum CheckpointStatus { InProgress, Completed, Cancelled }
+}

@@ -1,0 +1,8 @@
+namespace MboxToPDF.Models
+{
+    public class ParseProgress
+    {
+        public int EmailsProcessed { get; set; } = 0;
+        public string StatusMessage { get; set; }
+    }
+}
