@@ -83,6 +83,12 @@ public partial class App : Application
                 ex.Handled = false;
             }
         };
+
+        // The window is shown before its view model is built: the view model may ask to resume a
+        // batch through a dialog owned by the main window, and WPF refuses an owner never shown.
+        var window = new MainWindow();
+        window.Show();
+        window.DataContext = new MboxToPDF.ViewModels.MainViewModel();
     }
 
     /// <summary>

@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Media;
 using MaterialDesignThemes.Wpf;
 using MboxConvertorSoftware.ViewModels.Base;
+using MboxToPDF.ViewModels;
 
 namespace MboxConvertorSoftware.ViewModels
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using MboxConvertorSoftware.Models;
+using MboxToPDF.Models;
 using MboxConvertorSoftware.ViewModels.Base;
 
 namespace MboxConvertorSoftware.ViewModels

@@ -17,6 +17,7 @@ namespace MboxToPDF.Models
         private List<EmailAttachment> _attachments = new List<EmailAttachment>();
         private List<EmailHashValue> _hashValues = new List<EmailHashValue>();
         private bool _isHighlighted;
+        private Dictionary<string, string> _rawHeaders = new Dictionary<string, string>();
 
         public string Id { get; set; }
         public int MessageIndex { get; set; }
@@ -95,7 +96,14 @@ namespace MboxToPDF.Models
             }
         }
 
-        public Dictionary<string, string> RawHeaders { get; set; } = new Dictionary<string, string>();
+        /// <summary>
+        /// Raises PropertyChanged: the preview's Headers tab shows them once a body loads.
+        /// </summary>
+        public Dictionary<string, string> RawHeaders
+        {
+            get => _rawHeaders;
+            set { _rawHeaders = value; OnPropertyChanged(nameof(RawHeaders)); }
+        }
         /// <summary>
         /// Stays null-safe only because the setter never stores null.
         /// </summary>

@@ -527,7 +527,7 @@ namespace MboxToPDF.Services
             return true;
         }
 
-        private static string SanitizeAttachmentFileName(string fileName)
+        internal static string SanitizeAttachmentFileName(string fileName)
         {
             if (string.IsNullOrWhiteSpace(fileName)) return "attachment.bin";
             // Invalid filename characters, including path separators, become '_'. For example,

@@ -283,17 +283,18 @@ namespace MboxToPDF.Services
                         string displayName = MakeSafeAttachmentName(attachment.FileName);
                         displayName = MakeUniqueAttachmentDisplayName(displayName, usedNames);
                         // PDF attachments are stored without compression; everything else uses the
-                        // default compression.
+                        // default compression. The served iTextSharp port refuses a null file path;
+                        // with the bytes given, the name is not read from disk.
                         PdfFileSpecification spec = UseRawBytesForEmbeddedAttachment(attachment)
                             ? PdfFileSpecification.FileEmbedded(
                                 stamper.Writer,
-                                null,
+                                displayName,
                                 displayName,
                                 attachment.ContentBytes,
                                 PdfStream.NO_COMPRESSION)
                             : PdfFileSpecification.FileEmbedded(
                                 stamper.Writer,
-                                null,
+                                displayName,
                                 displayName,
                                 attachment.ContentBytes);
 
@@ -366,7 +367,7 @@ namespace MboxToPDF.Services
             return string.IsNullOrWhiteSpace(fileName) ? "attachment.bin" : fileName;
         }
 
-        private static string GetUniqueFilePath(string folder, string fileName)
+        internal static string GetUniqueFilePath(string folder, string fileName)
         {
             string candidate = Path.Combine(folder, fileName);
             if (!File.Exists(candidate))
@@ -389,7 +390,7 @@ namespace MboxToPDF.Services
         }
 
         // ── File naming ───────────────────────────────────────────────────
-        private static string BuildFileName(EmailItem email, string namingFormat)
+        internal static string BuildFileName(EmailItem email, string namingFormat)
         {
             string safeSubject  = MakeSafe(email.Subject  ?? "NoSubject");
             string safeDate     = email.Date.ToString("dd-MM-yyyy");

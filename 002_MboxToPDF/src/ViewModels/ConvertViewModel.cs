@@ -725,7 +725,7 @@ namespace MboxToPDF.ViewModels
                     ? $"{checkedFolders[0].Name} ({selectedEmails.Count} emails)"
                     : $"{selectedEmails.Count} selected email(s)";
 
-            var mergeMode = OutputSettings.MergeIntoSinglePdf ? ExportMode.Merged : ExportMode.OnePerEmail;
+            var mergeMode = OutputSettings.MergeIntoSinglePdf ? ExportMode.SingleMergedFile : ExportMode.OnePerEmail;
             if (!ExportOptionsDialog.PickFormats(_lastExportFormats, mergeMode, out var selectedFormats, out var selectedMode, sourceSummary))
                 return;
 
@@ -771,8 +771,8 @@ namespace MboxToPDF.ViewModels
             TotalFormatsCount = selectedFormats.Count;
 
             CurrentSourceSummary = checkedFolders.Count <= 1
-                ? $"Source: {(checkedFolders.FirstOrDefault()?.Name ?? Path.GetFileName(_currentMboxPath) ?? "Selected emails")} · {selectedEmails.Count} emails · {(_lastExportMode == ExportMode.Merged ? "Single merged file" : "One file per email")}"
-                : $"Sources: {checkedFolders.Count} mailboxes · {selectedEmails.Count} emails · {(_lastExportMode == ExportMode.Merged ? "Single merged file" : "One file per email")}";
+                ? $"Source: {(checkedFolders.FirstOrDefault()?.Name ?? Path.GetFileName(_currentMboxPath) ?? "Selected emails")} · {selectedEmails.Count} emails · {(_lastExportMode == ExportMode.SingleMergedFile ? "Single merged file" : "One file per email")}"
+                : $"Sources: {checkedFolders.Count} mailboxes · {selectedEmails.Count} emails · {(_lastExportMode == ExportMode.SingleMergedFile ? "Single merged file" : "One file per email")}";
 
             // A single source writes into its own sanitized subfolder, while several sources share
             // the common "Mbox converter" root.
@@ -865,7 +865,7 @@ namespace MboxToPDF.ViewModels
                             switch (format)
                             {
                                 case ExportFormat.Pdf:
-                                    if (_lastExportMode == ExportMode.Merged)
+                                    if (_lastExportMode == ExportMode.SingleMergedFile)
                                         await ConvertMergedAsync(mboxEmails);
                                     else if (mboxEmails.Count > 1)
                                         await ConvertAllEmailsAsync(emailsOverride: mboxEmails);

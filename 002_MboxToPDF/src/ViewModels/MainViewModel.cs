@@ -323,7 +323,7 @@ namespace MboxToPDF.ViewModels
                             "Unsupported file",
                             MessageBoxButton.OK,
                             MessageBoxImage.Hand,
-                            isError: true);
+                            redChrome: true);
                         continue;
                     }
 

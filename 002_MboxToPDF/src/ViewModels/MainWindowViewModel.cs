@@ -1,4 +1,3 @@
-using MboxToPDF.Commands;
 using MboxToPDF.Models;
 using MboxToPDF.Services;
 using MboxToPDF.ViewModels.Base;

@@ -190,8 +190,13 @@ namespace MboxToPDF.ViewModels
         {
         }
 
+        /// <summary>
+        /// Raises MboxFileSelected again for a file that is already selected.
+        /// </summary>
         public void RefireFolder(FolderItem folder)
         {
+            if (folder != null)
+                MboxFileSelected?.Invoke(folder.FilePath);
         }
     }
 }
