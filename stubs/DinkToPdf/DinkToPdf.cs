@@ -147,7 +147,7 @@ namespace DinkToPdf
             string unit = UnitSuffix(global.Margins.Unit);
             var args = new List<string>
             {
-                "--quiet",
+                "--log-level", "error",
                 "--page-size",   global.PaperSize.ToString(),
                 "--orientation", global.Orientation.ToString(),
                 "--margin-top",    Length(global.Margins.Top, unit),

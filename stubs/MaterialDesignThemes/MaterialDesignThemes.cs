@@ -50,6 +50,15 @@ namespace MaterialDesignThemes.Wpf
 
     public class PackIcon : Control
     {
+        /// <summary>
+        /// 16 by 16 unless the view gives another size.
+        /// </summary>
+        public PackIcon()
+        {
+            Width  = 16;
+            Height = 16;
+        }
+
         public static readonly DependencyProperty KindProperty =
             DependencyProperty.Register(nameof(Kind), typeof(PackIconKind), typeof(PackIcon));
 

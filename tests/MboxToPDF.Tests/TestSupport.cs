@@ -21,7 +21,6 @@ namespace MboxToPDF.Tests
             Directory.CreateDirectory(Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("HOME", Root);
-            Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "config"));
         }
 
         public static string AppDataFolder =>
