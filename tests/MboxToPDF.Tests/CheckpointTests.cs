@@ -7,8 +7,8 @@ using Xunit;
 namespace MboxToPDF.Tests
 {
     /// <summary>
-    /// Job 7: a batch cut short is found again after a restart, and a finished or declined one
-    /// is not.
+    /// Resuming a batch: one cut short is found again after a restart, and a finished or
+    /// declined one is not.
     /// </summary>
     public class CheckpointTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace MboxToPDF.Tests
 {
     /// <summary>
-    /// Job 2: browsing the list of the emails a file was parsed into.
+    /// Browsing the list of the emails a file was parsed into.
     /// </summary>
     public class EmailListTests
     {

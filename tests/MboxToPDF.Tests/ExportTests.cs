@@ -14,7 +14,7 @@ using Xunit;
 namespace MboxToPDF.Tests
 {
     /// <summary>
-    /// Job 6: export to the nine formats beside PDF.
+    /// Export to the nine formats beside PDF.
     /// </summary>
     public class ExportTests
     {

@@ -8,8 +8,8 @@ using Xunit;
 namespace MboxToPDF.Tests
 {
     /// <summary>
-    /// Job 9 (licence) and job 14 (telemetry token). No test writes a stored activation: the
-    /// licence check stays in force and the tests begin behind it.
+    /// The licence and the telemetry token. No test writes a stored activation, so every test
+    /// runs as an unlicensed copy.
     /// </summary>
     public class LicenseTests
     {

@@ -12,7 +12,7 @@ using Xunit;
 namespace MboxToPDF.Tests
 {
     /// <summary>
-    /// Job 1 (open an MBOX file) and the body loading behind job 3 (preview an email).
+    /// Opening an MBOX file, and the body loading behind the preview of an email.
     /// </summary>
     public class MboxParserTests
     {
@@ -64,6 +64,28 @@ namespace MboxToPDF.Tests
             Assert.Equal(5, result.FolderCounts["all"]);
             Assert.Equal(4, result.FolderCounts["inbox"]);
             Assert.Equal(1, result.FolderCounts["Archived"]);
+        }
+
+        [Fact]
+        public async Task ParseAsync_counts_attachments_as_the_body_loader_does()
+        {
+            // A named PDF with no Content-Disposition counts; an inline image does not.
+            string path = Path.Combine(TestSupport.NewFolder(), "Scans.mbox");
+            File.WriteAllText(path,
+                "From scan@example.com Mon Jan  6 09:00:00 2025\n" +
+                "From: scan@example.com\nSubject: Scan\nMIME-Version: 1.0\n" +
+                "Content-Type: multipart/mixed; boundary=\"b\"\n\n" +
+                "--b\nContent-Type: text/plain\n\nSee the scan.\n" +
+                "--b\nContent-Type: application/pdf; name=\"scan.pdf\"\n\n%PDF-1.4\n" +
+                "--b\nContent-Type: image/png\nContent-Disposition: inline; filename=\"logo.png\"\n\nPNG\n" +
+                "--b--\n");
+
+            var email = Assert.Single((await _parser.ParseAsync(path)).Emails);
+
+            Assert.True(email.HasAttachments);
+            Assert.Equal(1, email.AttachmentCount);
+            await _parser.LoadEmailBodyAsync(path, email);
+            Assert.Equal("scan.pdf", Assert.Single(email.Attachments).FileName);
         }
 
         [Fact]

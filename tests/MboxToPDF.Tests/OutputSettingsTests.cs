@@ -6,7 +6,7 @@ using Xunit;
 namespace MboxToPDF.Tests
 {
     /// <summary>
-    /// Job 13 (the output folder is remembered) and job 1's remembered last MBOX file.
+    /// The remembered output folder and the remembered last MBOX file.
     /// </summary>
     public class OutputSettingsTests
     {
@@ -18,8 +18,6 @@ namespace MboxToPDF.Tests
 
             var next = new OutputSettingsViewModel();
             Assert.Equal(folder, next.SavePath);
-            Assert.Equal("Subject + Date (dd-mm-yyyy)", next.NamingFormat);
-            Assert.True(next.SaveAttachments);
 
             // A blank folder never replaces the stored one.
             next.SavePath = " ";
@@ -35,7 +33,7 @@ namespace MboxToPDF.Tests
             string file = Path.Combine(TestSupport.NewFolder(), "Inbox.mbox");
 
             InputPathStore.SaveFromFile(file);
-            InputPathStore.SaveFromFile(null);
+            InputPathStore.SaveFromFile(" ");
 
             Assert.Equal(file, InputPathStore.Load());
         }

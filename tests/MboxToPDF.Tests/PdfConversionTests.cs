@@ -12,7 +12,7 @@ using Xunit;
 namespace MboxToPDF.Tests
 {
     /// <summary>
-    /// Jobs 4 and 5: a PDF per email and one merged PDF, rendered by the wkhtmltopdf stand-in.
+    /// A PDF per email and one merged PDF, rendered by the DinkToPdf stand-in through wkhtmltopdf.
     /// </summary>
     public class PdfConversionTests
     {
@@ -87,7 +87,7 @@ namespace MboxToPDF.Tests
             string text = Text(merged);
             Assert.Contains("First email", text);
             Assert.Contains("Second email", text);
-            Assert.True(text.IndexOf("1/2") < text.IndexOf("Second email"));
+            Assert.Contains("1/2", text.Substring(0, text.IndexOf("Second email")));
             Assert.Contains("2/2", text);
             using var doc = PdfDocument.Open(merged);
             Assert.Equal(2, doc.NumberOfPages);

@@ -31,7 +31,7 @@ namespace MboxToPDF.Services
         {
             var sender  = msg.From.Mailboxes.FirstOrDefault() ?? msg.Sender;
             var labels  = GmailLabels(msg);
-            int attachmentCount = msg.Attachments.Count();
+            int attachmentCount = msg.BodyParts.Count(MboxParserService.IsAttachmentPart);
 
             return new EmailItem
             {

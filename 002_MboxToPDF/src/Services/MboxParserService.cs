@@ -498,7 +498,7 @@ namespace MboxToPDF.Services
         // We prefer an explicit Content-Disposition ("attachment") but also
         // tolerate malformed messages that omit the disposition by falling
         // back to "has a name and isn't part of the main text body".
-        private static bool IsAttachmentPart(MimeEntity entity)
+        internal static bool IsAttachmentPart(MimeEntity entity)
         {
             if (entity is null) return false;
 

@@ -283,8 +283,9 @@ namespace MboxToPDF.Services
                         string displayName = MakeSafeAttachmentName(attachment.FileName);
                         displayName = MakeUniqueAttachmentDisplayName(displayName, usedNames);
                         // PDF attachments are stored without compression; everything else uses the
-                        // default compression. The served iTextSharp port refuses a null file path;
-                        // with the bytes given, the name is not read from disk.
+                        // default compression.
+                        // iTextSharp.LGPLv2.Core throws on a null file path, so the display name is
+                        // passed there; with the bytes given, nothing is read from disk.
                         PdfFileSpecification spec = UseRawBytesForEmbeddedAttachment(attachment)
                             ? PdfFileSpecification.FileEmbedded(
                                 stamper.Writer,

@@ -919,6 +919,10 @@ namespace MboxToPDF.ViewModels
                 // visible after the run ends.
                 IsBatchRunning = false;
                 IsConversionDialogVisible = false;
+                // The inner steps leave the cancellation source to this caller; it is dropped
+                // here, so a cancelled one never reaches the next run.
+                _batchCts?.Dispose();
+                _batchCts = null;
             }
 
             // Once the selected emails are converted, prompt the user to upgrade for the
