@@ -63,6 +63,16 @@ namespace MboxToPDF.Tests
 
             list.AllChecked = true;
             Assert.All(rows, e => Assert.True(e.IsSelected));
+
+            // A range built in the longer all-files view is dropped when the view narrows again.
+            list.AppendEmails(new[] { TestSupport.LoadedEmail("Other file", source: "/mail/Other.mbox") });
+            list.FilterBySource(rows[0].SourceFilePath);
+            list.ShowCombinedEmails = true;
+            list.SetRangeAnchor(list.DisplayedEmails[0]);
+            list.ApplyShiftClick(list.DisplayedEmails[5]);
+            list.ShowCombinedEmails = false;
+            list.ApplyShiftClick(list.DisplayedEmails[1]);
+            Assert.True(list.DisplayedEmails[1].IsSelected);
         }
 
         [Fact]

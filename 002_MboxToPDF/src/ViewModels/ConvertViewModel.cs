@@ -1036,6 +1036,8 @@ namespace MboxToPDF.ViewModels
                 _batchCts = new CancellationTokenSource();
             var ct = _batchCts.Token;
 
+            // A run already under way belongs to the orchestrating caller, which tears it down.
+            bool ownsRun   = !IsBatchRunning;
             IsBatchRunning = true;
             BatchCompleted = 0;
             BatchFailed    = 0;
@@ -1149,9 +1151,9 @@ namespace MboxToPDF.ViewModels
             }
             finally
             {
-                // While the conversion dialog is visible, the orchestrating caller owns the
-                // running state and the cancellation source, so teardown is left to it.
-                if (!IsConversionDialogVisible)
+                // When an orchestrating caller started the run, it owns the running state and the
+                // cancellation source, so teardown is left to it.
+                if (ownsRun)
                 {
                     IsBatchRunning = false;
                     _batchCts?.Dispose();
@@ -1205,6 +1207,8 @@ namespace MboxToPDF.ViewModels
             if (!CheckFreeQuota(emailsSource))
                 return;
 
+            // The folder the emails' own mailbox writes into, which need not be the current one.
+            string outRoot = OutMergedDir(emailsSource);
             List<EmailItem> emailsToConvert;
             string? checkpointId;
             if (resumeFrom != null)
@@ -1219,8 +1223,8 @@ namespace MboxToPDF.ViewModels
             else
             {
                 checkpointId = _checkpoint?.Begin(
-                    _currentMboxPath,
-                    OutRoot(),
+                    emailsSource.Select(GetSourcePath).FirstOrDefault() ?? _currentMboxPath,
+                    outRoot,
                     OutputSettings.NamingFormat,
                     emailsSource);
                 emailsToConvert = emailsSource;
@@ -1230,6 +1234,7 @@ namespace MboxToPDF.ViewModels
                 _batchCts = new CancellationTokenSource();
             var ct = _batchCts.Token;
 
+            bool ownsRun      = !IsBatchRunning;
             IsBatchRunning    = true;
             BatchCompleted    = 0;
             BatchFailed       = 0;
@@ -1308,12 +1313,12 @@ namespace MboxToPDF.ViewModels
 
                 string failSuffix = BatchFailed > 0 ? $"  •  {BatchFailed} failed" : string.Empty;
                 ShowInAppNotification(
-                    $"Batch complete — {BatchCompleted} converted{failSuffix}. Saved under: {OutRoot()}",
+                    $"Batch complete — {BatchCompleted} converted{failSuffix}. Saved under: {outRoot}",
                     BatchFailed == 0);
                 _logs?.AddInfo($"Batch done: {BatchCompleted} converted, {BatchFailed} failed.");
 
                 if (OutputSettings.OpenFolderAfterConversion)
-                    OpenFolder(OutRoot());
+                    OpenFolder(outRoot);
             }
             catch (OperationCanceledException)
             {
@@ -1329,7 +1334,7 @@ namespace MboxToPDF.ViewModels
             }
             finally
             {
-                if (!IsConversionDialogVisible)
+                if (ownsRun)
                 {
                     IsBatchRunning = false;
                     _batchCts?.Dispose();
@@ -1367,6 +1372,7 @@ namespace MboxToPDF.ViewModels
                 _batchCts = new CancellationTokenSource();
             var ct = _batchCts.Token;
 
+            bool ownsRun = !IsBatchRunning;
             IsBatchRunning = true;
             BatchCompleted = 0;
             BatchFailed = 0;
@@ -1453,7 +1459,7 @@ namespace MboxToPDF.ViewModels
             }
             finally
             {
-                if (!IsConversionDialogVisible)
+                if (ownsRun)
                 {
                     IsBatchRunning = false;
                     _batchCts?.Dispose();
@@ -1589,7 +1595,10 @@ namespace MboxToPDF.ViewModels
                 return;
 
             string fullCurrent = Path.GetFullPath(currentPath);
-            foreach (var file in Directory.EnumerateFiles(directory, "Merged_*.pdf", SearchOption.TopDirectoryOnly))
+            // Merged files are named "<mailbox>_Merged_<timestamp>.pdf": this mailbox's are matched.
+            string name = Path.GetFileName(currentPath);
+            string pattern = name.Substring(0, name.LastIndexOf("_Merged_", StringComparison.Ordinal) + "_Merged_".Length) + "*.pdf";
+            foreach (var file in Directory.EnumerateFiles(directory, pattern, SearchOption.TopDirectoryOnly))
             {
                 if (!string.Equals(Path.GetFullPath(file), fullCurrent, StringComparison.OrdinalIgnoreCase))
                     File.Delete(file);

@@ -191,8 +191,12 @@ namespace MboxToPDF.ViewModels
             get => _showCombinedEmails;
             set
             {
+                // The list changes length, so a shift-range built on the old one is dropped.
                 if (SetProperty(ref _showCombinedEmails, value))
+                {
+                    ClearRange();
                     Refresh();
+                }
             }
         }
 
@@ -461,12 +465,13 @@ namespace MboxToPDF.ViewModels
             var buttons = new ObservableCollection<PageButtonInfo>();
             int total = TotalFilteredEmails;
             int sel   = GetSelectedOneBasedIndex();
+            int active = sel;
 
             void AddNum(int num) =>
                 buttons.Add(new PageButtonInfo
                 {
                     PageNumber = num,
-                    IsActive   = sel > 0 && num == sel,
+                    IsActive   = active > 0 && num == active,
                     Command    = GoToEmailOrdinalCommand
                 });
 

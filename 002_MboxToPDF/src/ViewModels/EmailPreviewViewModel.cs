@@ -213,9 +213,21 @@ namespace MboxToPDF.ViewModels
 
             if (dialog.ShowDialog() != true) return;
 
-            // If the user picked a different location, copy the converted bytes there.
-            if (!string.Equals(dialog.FileName, _currentPdfPath, StringComparison.OrdinalIgnoreCase))
-                File.WriteAllBytes(dialog.FileName, _currentPdfBytes);
+            // If the user picked a different location, copy the converted PDF there: its bytes,
+            // or the file on disk when the result carries only a path.
+            try
+            {
+                if (!string.Equals(dialog.FileName, _currentPdfPath, StringComparison.OrdinalIgnoreCase))
+                {
+                    if (_currentPdfBytes != null) File.WriteAllBytes(dialog.FileName, _currentPdfBytes);
+                    else File.Copy(_currentPdfPath, dialog.FileName, true);
+                }
+            }
+            catch (Exception ex)
+            {
+                AppDialog.ShowWarning($"Could not save the PDF:\n\n{ex.Message}", "Save PDF");
+                return;
+            }
 
             // Opens the saved file in the default viewer; nothing happens if the file does not
             // exist.

@@ -148,7 +148,10 @@ namespace MboxToPDF.ViewModels
                     OutputPath = path
                 });
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Views.Dialogs.AppDialog.ShowError("The log could not be exported.\n\n" + ex.Message, "Export Logs");
+            }
         }
 
         private void ApplyFilter()

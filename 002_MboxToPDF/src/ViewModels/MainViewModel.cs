@@ -352,8 +352,8 @@ namespace MboxToPDF.ViewModels
                     });
 
                     // The first file loaded becomes the current source only when none is set;
-                    // later files are appended without changing it.
-                    if (_currentMboxPath == null)
+                    // later files, and files that could not be opened, leave it unchanged.
+                    if (_currentMboxPath == null && result.Success)
                         _currentMboxPath = filePath;
                 }
 
