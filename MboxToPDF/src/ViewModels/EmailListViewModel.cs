@@ -70,19 +70,19 @@ namespace MboxToPDF.ViewModels
                                 : SortColumn.Date;
                 ApplySortColumn(col);
             });
-            PreviousPageCommand = new RelayCommand(() =>
+            PreviousEmailCommand = new RelayCommand(() =>
             {
                 int n = GetSelectedOneBasedIndex();
                 if (n > 1)
                     NavigateToEmailOrdinal(n - 1);
-            }, () => CanGoPreviousPage);
+            }, () => CanGoPreviousEmail);
 
-            NextPageCommand = new RelayCommand(() =>
+            NextEmailCommand = new RelayCommand(() =>
             {
                 int n = GetSelectedOneBasedIndex();
                 if (n > 0 && n < TotalFilteredEmails)
                     NavigateToEmailOrdinal(n + 1);
-            }, () => CanGoNextPage);
+            }, () => CanGoNextEmail);
 
             GoToEmailOrdinalCommand = new RelayCommand(p =>
             {
@@ -127,8 +127,8 @@ namespace MboxToPDF.ViewModels
         }
 
         public RelayCommand SortByCommand         { get; }
-        public RelayCommand NextPageCommand       { get; }
-        public RelayCommand PreviousPageCommand   { get; }
+        public RelayCommand NextEmailCommand      { get; }
+        public RelayCommand PreviousEmailCommand  { get; }
         public RelayCommand GoToEmailOrdinalCommand { get; }
         public RelayCommand GoPrevPageNavCommand  { get; private set; } = null!;
         public RelayCommand GoNextPageNavCommand  { get; private set; } = null!;
@@ -151,8 +151,8 @@ namespace MboxToPDF.ViewModels
         /// </summary>
         public bool HasNoFilterMatches => HasEmails && TotalFilteredEmails == 0;
 
-        public bool CanNavigatePrevious => CanGoPreviousPage;
-        public bool CanNavigateNext     => CanGoNextPage;
+        public bool CanNavigatePrevious => CanGoPreviousEmail;
+        public bool CanNavigateNext     => CanGoNextEmail;
 
         public void NavigatePrevious()
         {
@@ -179,8 +179,8 @@ namespace MboxToPDF.ViewModels
                 {
                     EmailSelected?.Invoke(_selectedEmail);
                     RebuildEmailJumpButtons();
-                    OnPropertyChanged(nameof(CanGoPreviousPage));
-                    OnPropertyChanged(nameof(CanGoNextPage));
+                    OnPropertyChanged(nameof(CanGoPreviousEmail));
+                    OnPropertyChanged(nameof(CanGoNextEmail));
                 }
             }
         }
@@ -252,8 +252,8 @@ namespace MboxToPDF.ViewModels
                 // Repopulate DisplayedEmails for the new page.
                 // Highlights are intentionally NOT cleared here.
                 Refresh();
-                OnPropertyChanged(nameof(CanGoPreviousPage));
-                OnPropertyChanged(nameof(CanGoNextPage));
+                OnPropertyChanged(nameof(CanGoPreviousEmail));
+                OnPropertyChanged(nameof(CanGoNextEmail));
             }
         }
 
@@ -282,12 +282,12 @@ namespace MboxToPDF.ViewModels
                 (double)TotalFilteredEmails / PageSize));
 
         /// <summary>
-        /// Despite the name, these test the selected email's position in the filtered list, not the
-        /// page number; 0 means no selection, so both are false then.
+        /// These test the selected email's position in the filtered list; 0 means no selection, so
+        /// both are false then.
         /// </summary>
-        public bool CanGoPreviousPage => GetSelectedOneBasedIndex() > 1;
+        public bool CanGoPreviousEmail => GetSelectedOneBasedIndex() > 1;
 
-        public bool CanGoNextPage =>
+        public bool CanGoNextEmail =>
             GetSelectedOneBasedIndex() is int g && g > 0 && g < TotalFilteredEmails;
 
         /// <summary>True when there is more than one page.</summary>
@@ -373,8 +373,8 @@ namespace MboxToPDF.ViewModels
             TotalFilteredEmails = ordered.Count;
             OnPropertyChanged(nameof(TotalFilteredEmails));
             OnPropertyChanged(nameof(TotalPages));
-            OnPropertyChanged(nameof(CanGoPreviousPage));
-            OnPropertyChanged(nameof(CanGoNextPage));
+            OnPropertyChanged(nameof(CanGoPreviousEmail));
+            OnPropertyChanged(nameof(CanGoNextEmail));
             OnPropertyChanged(nameof(HasNoFilterMatches));
 
             // 3. Page slice (the full ordered list)
@@ -452,8 +452,8 @@ namespace MboxToPDF.ViewModels
             {
                 _currentPage = page;
                 OnPropertyChanged(nameof(CurrentPage));
-                OnPropertyChanged(nameof(CanGoPreviousPage));
-                OnPropertyChanged(nameof(CanGoNextPage));
+                OnPropertyChanged(nameof(CanGoPreviousEmail));
+                OnPropertyChanged(nameof(CanGoNextEmail));
             }
             // Refresh runs even when the page is unchanged, because it is the step that applies
             // the pending selection.
@@ -627,8 +627,8 @@ namespace MboxToPDF.ViewModels
             OnPropertyChanged(nameof(HasEmails));
             OnPropertyChanged(nameof(IsEmpty));
             OnPropertyChanged(nameof(HasNoFilterMatches));
-            OnPropertyChanged(nameof(CanGoPreviousPage));
-            OnPropertyChanged(nameof(CanGoNextPage));
+            OnPropertyChanged(nameof(CanGoPreviousEmail));
+            OnPropertyChanged(nameof(CanGoNextEmail));
             OnPropertyChanged(nameof(CanGoPrevPageNav));
             OnPropertyChanged(nameof(CanGoNextPageNav));
             OnPropertyChanged(nameof(FromArrow));
@@ -876,17 +876,17 @@ namespace MboxToPDF.ViewModels
             }
 
             // Compute the 3-button sliding window: prev, current, next.
-            int start, current2, last;
+            int start, middle, last;
             if (current <= 1)
-            { start = 1; current2 = Math.Min(2, total); last = Math.Min(3, total); }
+            { start = 1; middle = Math.Min(2, total); last = Math.Min(3, total); }
             else if (current >= total)
-            { start = Math.Max(1, total - 2); current2 = Math.Max(1, total - 1); last = total; }
+            { start = Math.Max(1, total - 2); middle = Math.Max(1, total - 1); last = total; }
             else
-            { start = current - 1; current2 = current; last = current + 1; }
+            { start = current - 1; middle = current; last = current + 1; }
 
-            // IsActive compares against the real current page, not current2, so on the first page
-            // button 1 is active even though 2 is the middle button.
-            foreach (int p in new[] { start, current2, last }.Where(p => p >= 1 && p <= total).Distinct())
+            // IsActive compares against the real current page, not the middle button, so on the
+            // first page button 1 is active even though 2 is the middle button.
+            foreach (int p in new[] { start, middle, last }.Where(p => p >= 1 && p <= total).Distinct())
             {
                 _pageNavButtons.Add(new PageButtonInfo
                 {
