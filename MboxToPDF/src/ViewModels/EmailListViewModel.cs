@@ -278,7 +278,7 @@ namespace MboxToPDF.ViewModels
         /// </summary>
         public int TotalPages => _pageSize == -1
             ? 1
-            : System.Math.Max(1, (int)System.Math.Ceiling(
+            : Math.Max(1, (int)Math.Ceiling(
                 (double)TotalFilteredEmails / PageSize));
 
         /// <summary>
@@ -757,7 +757,7 @@ namespace MboxToPDF.ViewModels
             int oldEnd  = _rangeEndIdx ?? anchor;
             // The new end is clamped to 0..Count-1. Moving past either end is a no-op and returns
             // before anything changes.
-            int newEnd  = System.Math.Max(0, System.Math.Min(_filteredOrdered.Count - 1, oldEnd + delta));
+            int newEnd  = Math.Max(0, Math.Min(_filteredOrdered.Count - 1, oldEnd + delta));
             if (newEnd == oldEnd) return;
 
             ApplyRange(anchor, oldEnd, anchor, newEnd);
@@ -776,10 +776,10 @@ namespace MboxToPDF.ViewModels
         /// </summary>
         private void ApplyRange(int anchor, int oldEnd, int newAnchor, int newEnd)
         {
-            int oldMin = System.Math.Min(anchor, oldEnd);
-            int oldMax = System.Math.Max(anchor, oldEnd);
-            int newMin = System.Math.Min(newAnchor, newEnd);
-            int newMax = System.Math.Max(newAnchor, newEnd);
+            int oldMin = Math.Min(anchor, oldEnd);
+            int oldMax = Math.Max(anchor, oldEnd);
+            int newMin = Math.Min(newAnchor, newEnd);
+            int newMax = Math.Max(newAnchor, newEnd);
 
             for (int i = oldMin; i <= oldMax; i++)
             {

@@ -107,10 +107,10 @@ namespace MboxToPDF.ViewModels
         }
 
         /// <summary>Raised when the user requests the previous email.</summary>
-        public event System.Action PreviousRequested;
+        public event Action PreviousRequested;
 
         /// <summary>Raised when the user requests the next email.</summary>
-        public event System.Action NextRequested;
+        public event Action NextRequested;
 
         public IEnumerable<KeyValuePair<string, string>> RawHeaders => CurrentEmail?.RawHeaders ?? Enumerable.Empty<KeyValuePair<string, string>>();
 

@@ -22,10 +22,10 @@ namespace MboxToPDF.ViewModels
         /// Parser and checkpoint service are built at field initialisation; the PDF and export
         /// services need License, so they are built in the constructor after it exists.
         /// </summary>
-        private readonly MboxToPDF.Services.IMboxParserService _parser = new MboxToPDF.Services.MboxParserService();
-        private readonly MboxToPDF.Services.IPdfConverterService _pdfService;
-        private readonly MboxToPDF.Services.IEmailExportService _exportService;
-        private readonly MboxToPDF.Services.IConversionCheckpointService _checkpoint = new MboxToPDF.Services.ConversionCheckpointService();
+        private readonly IMboxParserService _parser = new MboxParserService();
+        private readonly IPdfConverterService _pdfService;
+        private readonly IEmailExportService _exportService;
+        private readonly IConversionCheckpointService _checkpoint = new ConversionCheckpointService();
         private string _currentMboxPath;
         private bool _isLoadingFile;
         private CancellationTokenSource _fileLoadCts;
@@ -98,7 +98,7 @@ namespace MboxToPDF.ViewModels
 
             // Watermark driven by license state
             _pdfService = new MboxToPDF.Services.PdfConverterService(new MboxToPDF.Services.HtmlNormalizerService(), new MboxToPDF.Services.EmailTemplateService(), new MboxToPDF.Services.WatermarkService(() => License.IsActivated));
-            _exportService = new MboxToPDF.Services.EmailExportService(new MboxToPDF.Services.HtmlNormalizerService(), new MboxToPDF.Services.EmailTemplateService());
+            _exportService = new EmailExportService(new HtmlNormalizerService(), new EmailTemplateService());
             Convert = new ConvertViewModel();
             About = new AboutViewModel();
 
@@ -186,7 +186,7 @@ namespace MboxToPDF.ViewModels
         /// Re-loads the source MBOX and continues a checkpointed batch, skipping
         /// any emails already written before the interruption.
         /// </summary>
-        private async void ResumeCheckpointAsync(MboxToPDF.Models.ConversionCheckpoint cp)
+        private async void ResumeCheckpointAsync(ConversionCheckpoint cp)
         {
             if (cp == null) return;
 

@@ -19,7 +19,7 @@ namespace MboxToPDF.ViewModels
                 // Saves only when the value actually changed and is not blank, so clearing the box
                 // never overwrites the stored folder.
                 if (SetProperty(ref _savePath, value) && !string.IsNullOrWhiteSpace(value))
-                    MboxToPDF.Services.OutputPathStore.Save(value);
+                    OutputPathStore.Save(value);
             }
         }
 
@@ -63,7 +63,7 @@ namespace MboxToPDF.ViewModels
         public OutputSettingsViewModel()
         {
             var defaults = new MboxToPDF.Models.OutputSettings();
-            var persistedOut = MboxToPDF.Services.OutputPathStore.Load();
+            var persistedOut = OutputPathStore.Load();
             // A stored output folder takes precedence over the model default; setting SavePath
             // here saves it again, which is harmless as the value is unchanged.
             SavePath = !string.IsNullOrWhiteSpace(persistedOut) ? persistedOut : defaults.SavePath;
@@ -112,7 +112,7 @@ namespace MboxToPDF.ViewModels
             var defaults = new MboxToPDF.Models.OutputSettings();
             // The stored path is cleared before SavePath is set, because the setter would
             // otherwise save the default folder again.
-            MboxToPDF.Services.OutputPathStore.Clear();
+            OutputPathStore.Clear();
 
             SavePath = defaults.SavePath;
             NamingFormat = defaults.NamingFormat;
