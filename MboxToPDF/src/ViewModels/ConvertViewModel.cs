@@ -777,7 +777,7 @@ namespace MboxToPDF.ViewModels
             // A single source writes into its own sanitized subfolder, while several sources share
             // the common "Mbox converter" root.
             string mergedOutDir = checkedFolders.Count <= 1
-                ? Path.Combine(OutputSettings.SavePath, "Mbox converter", Seg(Path.GetFileNameWithoutExtension(checkedFolders.FirstOrDefault()?.FilePath ?? _currentMboxPath ?? ""), "mbox"))
+                ? Path.Combine(OutputSettings.SavePath, "Mbox converter", SafePathSegment(Path.GetFileNameWithoutExtension(checkedFolders.FirstOrDefault()?.FilePath ?? _currentMboxPath ?? ""), "mbox"))
                 : Path.Combine(OutputSettings.SavePath, "Mbox converter");
 
             OutputDestinationInfo = $"Destination: {mergedOutDir}";
@@ -1429,11 +1429,11 @@ namespace MboxToPDF.ViewModels
                 string outDir   = OutMergedDir(emailsToMerge);
                 Directory.CreateDirectory(outDir);
 
-                string sourceFolderName = emailsToMerge.FirstOrDefault()?.SourceFilePath ?? _currentMboxPath ?? "";
-                string sourceFileName = Path.GetFileNameWithoutExtension(sourceFolderName);
+                string sourcePath = emailsToMerge.FirstOrDefault()?.SourceFilePath ?? _currentMboxPath ?? "";
+                string sourceFileName = Path.GetFileNameWithoutExtension(sourcePath);
                 // The timestamp in the name keeps runs apart, and `GetUniquePath` deals with a
                 // clash within the same second.
-                string fileName = $"{Seg(sourceFileName, "mbox")}_Merged_{DateTime.Now:yyyyMMdd_HHmmss}.pdf";
+                string fileName = $"{SafePathSegment(sourceFileName, "mbox")}_Merged_{DateTime.Now:yyyyMMdd_HHmmss}.pdf";
                 string outPath  = GetUniquePath(Path.Combine(outDir, fileName));
                 File.WriteAllBytes(outPath, merged);
                 RemovePreviousMergedPdfExports(outDir, outPath);
@@ -1633,34 +1633,34 @@ namespace MboxToPDF.ViewModels
 
         private string OutRoot() => Path.Combine(
             OutputSettings.SavePath, "Mbox converter",
-            Seg(Path.GetFileNameWithoutExtension(_currentMboxPath ?? ""), "mbox"));
+            SafePathSegment(Path.GetFileNameWithoutExtension(_currentMboxPath ?? ""), "mbox"));
 
         private string OutDir(EmailItem e)
         {
-            string sourceFolder = GetSourcePath(e) ?? _currentMboxPath ?? "";
+            string sourcePath = GetSourcePath(e) ?? _currentMboxPath ?? "";
             return Path.Combine(
                 OutputSettings.SavePath, "Mbox converter",
-                Seg(Path.GetFileNameWithoutExtension(sourceFolder), "mbox"));
+                SafePathSegment(Path.GetFileNameWithoutExtension(sourcePath), "mbox"));
         }
 
         private string OutMergedDir(IEnumerable<EmailItem>? emails)
         {
             var sources = emails?.Select(GetSourcePath).Where(s => !string.IsNullOrEmpty(s)).Distinct().ToList();
             if (sources?.Count > 0)
-                return Path.Combine(OutputSettings.SavePath, "Mbox converter", Seg(Path.GetFileNameWithoutExtension(sources[0]), "mbox"));
-            return Path.Combine(OutputSettings.SavePath, "Mbox converter", Seg(Path.GetFileNameWithoutExtension(_currentMboxPath ?? ""), "mbox"));
+                return Path.Combine(OutputSettings.SavePath, "Mbox converter", SafePathSegment(Path.GetFileNameWithoutExtension(sources[0]), "mbox"));
+            return Path.Combine(OutputSettings.SavePath, "Mbox converter", SafePathSegment(Path.GetFileNameWithoutExtension(_currentMboxPath ?? ""), "mbox"));
         }
 
-        private static string Seg(string? name, string dflt)
+        private static string SafePathSegment(string? name, string fallback)
         {
-            if (string.IsNullOrWhiteSpace(name)) return dflt;
+            if (string.IsNullOrWhiteSpace(name)) return fallback;
             var bad  = Path.GetInvalidFileNameChars();
             // Control characters, invalid file-name characters and both slashes become '_'.
             // Leading and trailing '_', '.' and spaces are then removed. Example: " my/box. "
-            // gives "my_box". An empty result falls back to `dflt`.
+            // gives "my_box". An empty result falls back to `fallback`.
             string clean = new string(name.Trim().Select(c => c < 32 || bad.Contains(c) || c == '/' || c == '\\' ? '_' : c).ToArray());
             clean = clean.Trim('_', '.', ' ');
-            return string.IsNullOrWhiteSpace(clean) ? dflt : clean;
+            return string.IsNullOrWhiteSpace(clean) ? fallback : clean;
         }
 
         private bool NeedsEmailContentForConversion(EmailItem email)
